@@ -391,7 +391,7 @@ namespace PelveNo
                                     s.SendTo(GetRequestSetIPOld(newIP, newNetmask, newGateway, bDHCP, username, password),
                                         new IPEndPoint(IPAddress.Broadcast, REMOTE_PORT));
                                     DateTime start = DateTime.Now;
-                                    while (bRunning && DateTime.Now - start < TimeSpan.FromMilliseconds(2000))
+                                    while (DateTime.Now - start < TimeSpan.FromMilliseconds(2000))
                                     {
                                         try
                                         {
