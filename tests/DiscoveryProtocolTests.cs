@@ -51,15 +51,23 @@ namespace PelveNo.Tests
                 IPAddress.Parse("10.77.0.1" + n), Mask, Gateway, n == 2, name, "BMZ " + n, "OKZ/" + n, "admin", password);
         }
 
-        private Dictionary<string, DiscoveryProtocol.ResponseDiscovery> Scan()
+        private Dictionary<string, DiscoveryProtocol.ResponseDiscovery> Scan(Action whileScanning = null)
         {
             var found = new Dictionary<string, DiscoveryProtocol.ResponseDiscovery>();
             Action<DiscoveryProtocol.ResponseDiscovery> onDevice = d => { lock (found) found[d.MAC.ToString()] = d; };
             protocol.DeviceReceived += onDevice;
             protocol.StartScan();
-            Thread.Sleep(1200);
-            protocol.StopScan();
-            protocol.DeviceReceived -= onDevice;
+            try
+            {
+                Thread.Sleep(1200);
+                if (whileScanning != null)
+                    whileScanning();
+            }
+            finally
+            {
+                protocol.StopScan();
+                protocol.DeviceReceived -= onDevice;
+            }
             return found;
         }
 
@@ -70,12 +78,9 @@ namespace PelveNo.Tests
             using (NewDevice(2, "Lager", "secret"))
             {
                 int reports = 0;
-                var found = new Dictionary<string, DiscoveryProtocol.ResponseDiscovery>();
-                protocol.DeviceReceived += d => { lock (found) { reports++; found[d.MAC.ToString()] = d; } };
-                protocol.StartScan();
-                Thread.Sleep(1200);
-                Assert.Equal("Scanning already started!", Assert.Throws<Exception>(() => protocol.StartScan()).Message);
-                protocol.StopScan();
+                protocol.DeviceReceived += d => Interlocked.Increment(ref reports);
+                var found = Scan(() =>
+                    Assert.Equal("Scanning already started!", Assert.Throws<Exception>(() => protocol.StartScan()).Message));
                 int reportsAtStop = reports;
                 Thread.Sleep(600);
 
