@@ -168,7 +168,19 @@ namespace PelveNo
                                                 int port = ((IPEndPoint)sendSocket.LocalEndPoint).Port;
                                                 dSendSockets.Add(networkInterface.Id + ip.Address.ToString(), sendSocket);
                                                 if (platform == PlatformID.Unix || platform == PlatformID.MacOSX)
-                                                    dReceiveSockets.Add(networkInterface.Id + ip.Address.ToString(), CreateSocket(IPAddress.Any, port));
+                                                {
+                                                    try
+                                                    {
+                                                        dReceiveSockets.Add(networkInterface.Id + ip.Address.ToString(), CreateSocket(IPAddress.Any, port));
+                                                    }
+                                                    catch
+                                                    {
+                                                        // Without its receive socket, create both again next time.
+                                                        dSendSockets.Remove(networkInterface.Id + ip.Address.ToString());
+                                                        sendSocket.Dispose();
+                                                        throw;
+                                                    }
+                                                }
                                             }
 
                                             if (platform == PlatformID.Unix || platform == PlatformID.MacOSX)
