@@ -278,7 +278,7 @@ namespace PelveNo
             {
                 try
                 {
-                    var response = ReadReasponse(receivingSocket);
+                    var response = ReadResponse(receivingSocket);
                     if (response is ResponseDiscovery)
                     {
                         var r = (ResponseDiscovery)response;
@@ -407,7 +407,7 @@ namespace PelveNo
                                     {
                                         try
                                         {
-                                            var response = ReadReasponse(s);
+                                            var response = ReadResponse(s);
                                             if (response is ResponseStatus)
                                             {
                                                 return (ResponseStatus)response;
@@ -433,7 +433,7 @@ namespace PelveNo
             return new ResponseStatus(ResponseStatus.StatusCodes.NO_RESPONSE);
         }
 
-        private object ReadReasponse(Socket sock)
+        private object ReadResponse(Socket sock)
         {
             byte[] buff = new byte[1024];
             EndPoint ep = new IPEndPoint(IPAddress.Any, 0);
