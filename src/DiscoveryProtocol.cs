@@ -264,7 +264,7 @@ namespace PelveNo
         private void Scan(Socket sendingSocket, Socket receivingSocket, IPAddress localAddress,
             IPAddress localIPv4Mask, IEnumerable<IPAddress> localGateways)
         {
-            byte[] aRequest = { 0x3C, 0x13, 0xB3, 0x01 };
+            byte[] aRequest = aFixedID.Concat(new byte[] { (byte)Command.DISCOVER }).ToArray();
             sendingSocket.SendTo(aRequest, new IPEndPoint(IPAddress.Broadcast, REMOTE_PORT));
             
             // We need to keep receiving until timeout to get all responses.
@@ -303,7 +303,7 @@ namespace PelveNo
 
         private IEnumerable<byte> SendCommand(byte command, PhysicalAddress mac, byte[] data)
         {
-            var request = new byte[] { 0x3C, 0x13, 0xB3 }
+            var request = aFixedID
                 .Concat(new byte[] { command })
                 .Concat(mac.GetAddressBytes())
                 .Concat(data).ToArray();
@@ -336,7 +336,7 @@ namespace PelveNo
 
         private IEnumerable<byte> ReceiveResponse(Socket sock, byte command, PhysicalAddress deviceMAC)
         {
-            var expectedResponse = new byte[] { 0x3C, 0x13, 0xB3 }
+            var expectedResponse = aFixedID
                 .Concat(new byte[] { command })
                 .Concat(deviceMAC.GetAddressBytes());
             DateTime start = DateTime.Now;
@@ -474,7 +474,7 @@ namespace PelveNo
             bool bDHCP, string username, string password)
         {
             List<byte> reqBytes = new List<byte>();
-            reqBytes.AddRange(new byte[] { 0x3C, 0x13, 0xB3 });
+            reqBytes.AddRange(aFixedID);
             reqBytes.Add((byte)Command.SET_IP);
             reqBytes.AddRange(newIP.GetAddressBytes());
             reqBytes.AddRange(newNetmask.GetAddressBytes());
