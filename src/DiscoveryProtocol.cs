@@ -286,7 +286,7 @@ namespace PelveNo
                         r.LocalNetmask = localIPv4Mask;
                         r.LocalGateways = localGateways.ToList();
 
-                        DeviceReceived((ResponseDiscovery)r);
+                        DeviceReceived(r);
                     }
                     else if (response != null)
                     {
