@@ -11,14 +11,15 @@ namespace DeviceStub
     {
         public static int Main(string[] args)
         {
-            Dictionary<string, string> o = new Dictionary<string, string>();
+            Dictionary<string, string> options = new Dictionary<string, string>();
             for (int i = 0; i + 1 < args.Length; i += 2)
-                o[args[i].TrimStart('-')] = args[i + 1];
+                options[args[i].TrimStart('-')] = args[i + 1];
             try
             {
-                Device device = new Device(PhysicalAddress.Parse(o["mac"]), byte.Parse(o["type"]), byte.Parse(o["version"]),
-                    IPAddress.Parse(o["ip"]), IPAddress.Parse(o["netmask"]), IPAddress.Parse(o["gateway"]), o["dhcp"] == "1",
-                    o["name"], o["bmz"], o["okz"], o["username"], o["password"]);
+                Device device = new Device(PhysicalAddress.Parse(options["mac"]), byte.Parse(options["type"]),
+                    byte.Parse(options["version"]), IPAddress.Parse(options["ip"]), IPAddress.Parse(options["netmask"]),
+                    IPAddress.Parse(options["gateway"]), options["dhcp"] == "1", options["name"], options["bmz"],
+                    options["okz"], options["username"], options["password"]);
                 device.Changed += Console.WriteLine;
                 Console.WriteLine("Device {0} ({1}) listening on UDP port {2}", device.MAC, device.IP, Device.PORT);
                 Thread.Sleep(Timeout.Infinite);
